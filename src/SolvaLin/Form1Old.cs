@@ -205,7 +205,7 @@ namespace SolvaLin
             {
                 char m = lines[0][4];
                 if (",;\t|".IndexOf(m) >= 0)
-                    return new CsvPrescan { Delim = m, ColumnCount = 0, HeaderLineIndex = 1, HasHeader = false };
+                    return new CsvPrescan { Delim = m, ColumnCount = 0, HeaderLineIndex = 1, HasHeader = lines.Count > 1 && LooksLikeHeader(lines[1].Split(m)) };
             }
 
             char bestDelim = ',';
@@ -264,17 +264,18 @@ namespace SolvaLin
             v = double.NaN;
             if (string.IsNullOrWhiteSpace(s)) return false;
 
-            // Try invariant first
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
-                return true;
-
-            // Ambiguous case: EU-style decimal with comma and no dot (e.g., "86,7" or "4740,5")
+            // Ambiguous case: EU-style decimal with comma and no dot (e.g., "86,7" or "4740,5").
+            // It goes first: the invariant parse would read the comma as a thousands separator.
             if (s.IndexOf(',') >= 0 && s.IndexOf('.') < 0)
             {
                 var s2 = s.Replace(',', '.');
                 if (double.TryParse(s2, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
                     return true;
             }
+
+            // Then invariant
+            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
+                return true;
 
             // Final fallback to current culture
             return double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out v);
@@ -563,7 +564,7 @@ namespace SolvaLin
             };
             seriesPanel.Controls.Add(lblY);
 
-            _chartMenu = new ContextMenuStrip();
+            _chartMenu = new ContextMenuStrip { Renderer = new DarkMenuRenderer() };
             _miSavePhoto = new ToolStripMenuItem("Save photo");
             _miSavePhoto.Click += (s, e) => SaveChartAsJpeg();
             _chartMenu.Items.Add(_miSavePhoto);
@@ -2711,9 +2712,9 @@ namespace SolvaLin
 
                 if (sfd.ShowDialog(this) != DialogResult.OK) return;
 
-                if (_lastSnapshotPng != null)
+                if (_lastSnapshotJpegHiRes != null)
                 {
-                    using (var ms = new MemoryStream(_lastSnapshotPng))
+                    using (var ms = new MemoryStream(_lastSnapshotJpegHiRes))
                     using (var srcBmp = new Bitmap(ms))
                     {
                         var encoder = System.Drawing.Imaging.ImageCodecInfo

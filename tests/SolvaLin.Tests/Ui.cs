@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SolvaLin.Tests
+{
+    /// <summary>
+    /// Runs each test's windows on a thread of their own, with the user's data folders pointed at
+    /// a temporary one, and drives the form through its own controls.
+    /// </summary>
+    internal static class Ui
+    {
+        public static readonly string Home = Path.Combine(Path.GetTempPath(), "solvalin-tests-" + Process.GetCurrentProcess().Id);
+
+        static Ui()
+        {
+            // settings.json lives under LocalApplicationData and Mono's user.config under
+            // ApplicationData: both follow these, so a user's own files are never touched.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        }
+
+        public static string SettingsJson => Path.Combine(Home, "data", "SolvaLin", "settings.json");
+
+        public static void Run(Action body)
+        {
+            Exception failure = null;
+            // Each test starts with nothing saved.
+            if (File.Exists(SettingsJson)) File.Delete(SettingsJson);
+            var thread = new Thread(() =>
+            {
+                try { body(); }
+                catch (Exception ex) { failure = ex; }
+                finally { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose(); }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (failure != null) throw new Exception(failure.Message, failure);
+        }
+
+        public static void Pump(int ms = 150)
+        {
+            var sw = Stopwatch.StartNew();
+            do { Application.DoEvents(); Thread.Sleep(10); } while (sw.ElapsedMilliseconds < ms);
+        }
+
+        public static string Csv(string text, string name = null)
+        {
+            var dir = Path.Combine(Home, "logs", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, name ?? "log.csv");
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>A log with a time column in ms and the favourite channels, one row each 10 ms.</summary>
+        public static string Log(int rows)
+        {
+            var lines = new List<string> { "Time (ms),RPM,Throttle,Knock Retard,Coolant" };
+            for (int i = 0; i < rows; i++) lines.Add($"{i * 10},{1000 + i},{i % 100},{i % 7},90");
+            return Csv(string.Join("\n", lines));
+        }
+
+        /// <summary>The main window as Program makes it, shown, with its startup file loaded.</summary>
+        public static Form1Old Start(string path)
+        {
+            var form = new Form1Old(path);
+            form.Show();
+            Pump(400);
+            return form;
+        }
+
+        public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T t && (match == null || match(t))) return t;
+                var inner = Find(c, match);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        public static Chart Chart(Form f) => Find<Chart>(f);
+        public static DataGridView Grid(Form f) => Find<DataGridView>(f);
+        public static ChartArea Area(Form f) => Chart(f).ChartAreas["area"];
+
+        /// <summary>Calls a control's own On… handler, as its window would on that input.</summary>
+        public static void Raise(Control c, string evt, EventArgs e)
+        {
+            c.GetType().GetMethod("On" + evt, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null)
+                .Invoke(c, new object[] { e });
+            Application.DoEvents();
+        }
+
+        public static void Mouse(Control c, string evt, int x, int y, MouseButtons b = MouseButtons.None, int delta = 0)
+        {
+            Raise(c, evt, new MouseEventArgs(b, 1, x, y, delta));
+        }
+
+        /// <summary>Pixel of a value on the chart, as the chart maps it.</summary>
+        public static int Px(Axis axis, double value) => (int)Math.Round(axis.ValueToPixelPosition(value));
+
+        /// <summary>
+        /// Answers every modal window that opens while <paramref name="action"/> runs: the
+        /// answer is given its caption and form, and returns the result to close it with.
+        /// </summary>
+        public static List<string> Answering(Func<Form, DialogResult> answer, Action action)
+        {
+            var seen = new List<string>();
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    seen.Add(f.Text);
+                    f.DialogResult = answer(f);
+                }
+            };
+            timer.Start();
+            try { action(); Pump(); }
+            finally { timer.Dispose(); }
+            return seen;
+        }
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            var type = target as Type ?? target.GetType();
+            return type.GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Invoke(target is Type ? null : target, args);
+        }
+    }
+}
