@@ -121,16 +121,46 @@ namespace SolvaLin.Tests
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !f.IsDisposed).ToList())
                 {
                     seen.Add(f.Text);
-                    f.DialogResult = answer(f);
+                    var result = answer(f);
+                    if (result != DialogResult.None) f.DialogResult = result;
                 }
             };
             timer.Start();
             try { action(); Pump(); }
             finally { timer.Dispose(); }
             return seen;
+        }
+
+        /// <summary>Answers a file dialog by typing the path into its file name box and pressing its OK button; OK to a message box.</summary>
+        public static Func<Form, DialogResult> FileAnswer(string path) => f =>
+        {
+            var name = Find<ComboBox>(f, c => c.DropDownStyle == ComboBoxStyle.DropDown);
+            if (name == null) return DialogResult.OK;   // a message box on the way
+            name.Text = path;
+            Find<Button>(f, b => b.Text == "Open" || b.Text == "Save").PerformClick();
+            return DialogResult.None;
+        };
+
+        /// <summary>Opens a log the way a user does: "Open Log…" and the file dialog.</summary>
+        public static List<string> OpenLog(Form form, string path)
+        {
+            return Answering(FileAnswer(path), () => Find<Button>(form, b => b.Text == "Open Log…").PerformClick());
+        }
+
+        /// <summary>Pumps until the condition holds or a few seconds pass.</summary>
+        public static bool WaitFor(Func<bool> condition, int ms = 5000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
+            return condition();
+        }
+
+        public static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
 
         public static object Call(object target, string method, params object[] args)
