@@ -23,10 +23,9 @@ namespace SolvaLin.Tests
 
         static Ui()
         {
-            // settings.json lives under LocalApplicationData and Mono's user.config under
-            // ApplicationData: both follow these, so a user's own files are never touched.
+            // settings.json and Mono's user.config both live under LocalApplicationData, which
+            // follows this, so a user's own files are never touched.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
         }
 
         public static string SettingsJson => Path.Combine(Home, "data", "SolvaLin", "settings.json");
