@@ -30,20 +30,36 @@ namespace SolvaLin.Tests
 
         public static string SettingsJson => Path.Combine(Home, "data", "SolvaLin", "settings.json");
 
+        // Mono's Windows Forms is steadiest with every window on one thread, so all tests share it.
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = StartUiThread();
+
+        private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+        {
+            var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (var job in work.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
         public static void Run(Action body)
         {
             Exception failure = null;
             // Each test starts with nothing saved.
             if (File.Exists(SettingsJson)) File.Delete(SettingsJson);
-            var thread = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            Work.Add(() =>
             {
                 try { body(); }
                 catch (Exception ex) { failure = ex; }
-                finally { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose(); }
+                finally
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+                    done.Set();
+                }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+            // A window left waiting for an answer fails the test instead of stalling the run.
+            if (!done.Wait(TimeSpan.FromMinutes(1))) throw new TimeoutException("The test's windows did not finish within a minute.");
             if (failure != null) throw new Exception(failure.Message, failure);
         }
 
