@@ -70,10 +70,13 @@ public class ZoomChart : Chart
             return;
         }
 
-        // Guards against re-entry while base processing runs; a nested message arriving then is
-        // dropped, not processed.
+        // Guards against re-entry while base processing runs; a nested message arriving then goes
+        // straight to base processing, without the axis repair.
         if (_inBaseWndProc)
+        {
+            base.WndProc(ref m);
             return;
+        }
 
         _inBaseWndProc = true;
         try

@@ -916,7 +916,7 @@ namespace SolvaLin
             };
         }
 
-        private void OpenLogFromPath(string path)
+        private void OpenLogFromPath(string path, bool throwOnError = false)
         {
             try
             {
@@ -947,6 +947,7 @@ namespace SolvaLin
             }
             catch (Exception ex)
             {
+                if (throwOnError) throw;
                 MessageBox.Show(ex.ToString());
                 MessageBox.Show(this, "Failed to load log:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -1190,6 +1191,11 @@ namespace SolvaLin
                 return (_lastStart + _lastEnd) / 2;
 
             int n = _lastPlottedX.Length;
+
+            // A chosen X column need not rise (RPM, for one): then the nearest X is found by a full scan.
+            for (int i = 1; i < n; i++)
+                if (_lastPlottedX[i] < _lastPlottedX[i - 1])
+                    return _lastPlottedRows[Enumerable.Range(0, n).OrderBy(j => Math.Abs(_lastPlottedX[j] - axisX)).First()];
 
             // Fast edge cases
             if (axisX <= _lastPlottedX[0]) return _lastPlottedRows[0];
@@ -2373,7 +2379,7 @@ namespace SolvaLin
 
         private void PrimeSeenFiles()
         {
-            _seenFiles.Clear();
+            lock (_seenFiles) _seenFiles.Clear();
             try
             {
                 if (string.IsNullOrEmpty(_watchFolder)) return;
@@ -2383,7 +2389,7 @@ namespace SolvaLin
                 // trigger a prompt.
                 var files = Directory.EnumerateFiles(_watchFolder, "*.csv");
                 foreach (var f in files)
-                    _seenFiles.Add(Path.GetFullPath(f));
+                    lock (_seenFiles) _seenFiles.Add(Path.GetFullPath(f));
             }
             catch { /* ignore */ }
         }
@@ -2445,8 +2451,9 @@ namespace SolvaLin
                 return;
 
             // already seen → ignore
-            if (_seenFiles.Contains(full))
-                return;
+            lock (_seenFiles)
+                if (_seenFiles.Contains(full))
+                    return;
 
             // File is new → handle on UI thread
             BeginInvoke(new Action(() => PromptAndLoadNewCsv(full)));
@@ -2454,8 +2461,9 @@ namespace SolvaLin
 
         private void PromptAndLoadNewCsv(string fullPath)
         {
-            // mark as seen so repeated events don’t re-prompt
-            _seenFiles.Add(fullPath);
+            // mark as seen so repeated events don’t re-prompt; a duplicate queued before that stops here
+            lock (_seenFiles)
+                if (!_seenFiles.Add(fullPath)) return;
 
             if (!File.Exists(fullPath)) return;
 
@@ -2474,7 +2482,7 @@ namespace SolvaLin
             {
                 try
                 {
-                    OpenLogFromPath(fullPath);
+                    OpenLogFromPath(fullPath, true);
                     return; // success
                 }
                 catch
@@ -2766,11 +2774,11 @@ namespace SolvaLin
                 if (start < 0) return list;
 
                 start += pat.Length;
-                // The array ends at the first ], so a saved name containing ] is cut off there.
+                // The array ends at the first ] outside quotes, so a saved name may contain ].
                 int end = text.IndexOf("]", start);
                 if (end < 0) return list;
 
-                string arr = text.Substring(start, end - start);
+                string arr = text.Substring(start);
                 // walk the quoted values, honouring \" and \\ escapes
                 bool inQuote = false;
                 var sb = new StringBuilder();
@@ -2780,6 +2788,7 @@ namespace SolvaLin
                     if (!inQuote)
                     {
                         if (c == '\"') { inQuote = true; sb.Clear(); continue; }
+                        if (c == ']') break;
                     }
                     else
                     {

@@ -76,6 +76,14 @@ namespace SolvaLin.Tests
                 // ...and checks the favourites for one that hasn't.
                 Ui.OpenLog(next, Ui.Csv("Time,RPM,Throttle Plate,G/s,Lambda\n0,1000,5,3,1\n1,1100,6,4,1\n"));
                 Assert.Equal(new[] { "RPM", "Throttle Plate", "G/s" }, Ui.Find<CheckedListBox>(next).CheckedItems.Cast<string>());
+
+                // A name with units in brackets comes back, and so do the names after it.
+                var units = Ui.Csv("Time,RPM,Boost [psi],AFR\n0,1000,5,14\n1,1100,6,13\n");
+                Ui.OpenLog(next, units);
+                y = Ui.Find<CheckedListBox>(next);
+                for (int i = 0; i < y.Items.Count; i++) y.SetItemChecked(i, (string)y.Items[i] != "RPM");
+                Ui.Pump();
+                Assert.Equal(new[] { "Boost [psi]", "AFR" }, Ui.Find<CheckedListBox>(Ui.Start(units)).CheckedItems.Cast<string>());
             });
         }
     }

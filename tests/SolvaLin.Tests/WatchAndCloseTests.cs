@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using SolvaLin.Properties;
 using Xunit;
@@ -32,6 +34,19 @@ namespace SolvaLin.Tests
 
                 Assert.Equal(new[] { "New Log Found" }, seen);
                 Assert.Equal(3, Ui.Grid(form).Rows.Count);
+
+                // A file its writer still holds when Yes is pressed opens once the writer lets go.
+                var writer = new FileStream(Path.Combine(folder, "busy.csv"), FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                var text = Encoding.ASCII.GetBytes("Time,RPM\n0,1\n1,2\n");
+                writer.Write(text, 0, text.Length);
+                writer.Flush();
+                seen = Ui.Answering(f =>
+                {
+                    Task.Delay(300).ContinueWith(t => writer.Dispose());
+                    return DialogResult.Yes;
+                }, () => Ui.WaitFor(() => form.Text.Contains("busy.csv")));
+                Assert.Equal(new[] { "New Log Found" }, seen);
+                Assert.Equal(2, Ui.Grid(form).Rows.Count);
             });
         }
 

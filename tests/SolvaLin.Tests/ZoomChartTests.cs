@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
@@ -35,6 +36,14 @@ namespace SolvaLin.Tests
                 var axis = chart.ChartAreas[0].AxisX;
                 Assert.Equal(0, axis.Minimum);
                 Assert.Equal(10, axis.Maximum);
+
+                // A click takes the focus from another control: the focus message comes while the
+                // click is still being handled.
+                var box = new TextBox();
+                form.Controls.Add(box);
+                box.Focus();
+                Ui.Call(chart, "WndProc", Message.Create(chart.Handle, 0x0201, (IntPtr)1, (IntPtr)(20 << 16 | 20)));
+                Assert.True(chart.Focused);
             });
         }
 
