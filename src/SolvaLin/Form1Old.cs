@@ -121,7 +121,7 @@ namespace SolvaLin
         private Panel top, seriesPanel;
         private bool _syncHoverToGrid = true;  // default "ON"
         private CheckBox chkHoverSync;
-        private bool _chartMenuOpening = false;
+        private bool _chartMenuOpen = false;
         private byte[] _lastSnapshotJpeg;
         private byte[] _lastSnapshotJpegHiRes;
 
@@ -706,12 +706,12 @@ namespace SolvaLin
 
         private void _chartMenu_Closed(object sender, ToolStripDropDownClosedEventArgs e)
         {
-            _chartMenuOpening = false;
+            _chartMenuOpen = false;
         }
 
         private void _chartMenu_Opened(object sender, EventArgs e)
         {
-            _chartMenuOpening = true;
+            _chartMenuOpen = true;
         }
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
@@ -1416,7 +1416,7 @@ namespace SolvaLin
             }
 
             // Secondary (Y2) axis auto-fit with 10% headroom
-            var area2 = chart.ChartAreas[0].AxisY2;
+            var axisY2 = chart.ChartAreas[0].AxisY2;
             if (otherCols.Count > 0)
             {
                 // Infinities here mean no finite Y value was seen in any right-axis series, so a
@@ -1424,8 +1424,8 @@ namespace SolvaLin
                 if (double.IsInfinity(yMin2) || double.IsInfinity(yMax2))
                 {
                     // No numeric values — give a small neutral band so the axis still renders
-                    area2.Minimum = -1.0;
-                    area2.Maximum = 1.0;
+                    axisY2.Minimum = -1.0;
+                    axisY2.Maximum = 1.0;
                 }
                 else if (yMax2 == yMin2)
                 {
@@ -1434,25 +1434,25 @@ namespace SolvaLin
                     // For a flat series, pad by 10% of its magnitude, but at least 1. A constant
                     // 50 gives an axis of 45..55; a constant 0.2 gives -0.8..1.2.
                     double pad2 = Math.Max(1.0, Math.Abs(center) * 0.10);
-                    area2.Minimum = center - pad2;
-                    area2.Maximum = center + pad2;
+                    axisY2.Minimum = center - pad2;
+                    axisY2.Maximum = center + pad2;
                 }
                 else
                 {
                     // Normal case — add 10% of the span on both sides
                     double span = (yMax2 - yMin2) * 0.10; // 10% headroom
-                    area2.Minimum = yMin2 - span;
-                    area2.Maximum = yMax2 + span;
+                    axisY2.Minimum = yMin2 - span;
+                    axisY2.Maximum = yMax2 + span;
                 }
 
-                area2.Title = "Other";
+                axisY2.Title = "Other";
             }
 
             else
             {
                 // No Y2 series → let the axis auto-scale
-                area2.Minimum = double.NaN;
-                area2.Maximum = double.NaN;
+                axisY2.Minimum = double.NaN;
+                axisY2.Maximum = double.NaN;
             }
             // ⬇️ Important: re-fit AFTER adding new series to the view
             chart.ChartAreas[0].RecalculateAxesScale();
@@ -1560,7 +1560,7 @@ namespace SolvaLin
             _vLine.Visible = true;
 
             // Left label
-            var top = BuildTimeLabel(curRow);
+            var timeLabel = BuildTimeLabel(curRow);
 
             // Right stack (all same size as Time)
             var rpmCol = FindRpmColumn();
@@ -1691,7 +1691,7 @@ namespace SolvaLin
             _valueTag.AnchorY = anchorY;                 // anchored at top (maxY)
             _valueTag.Width = widthInValue;        // force width in value space
             _valueTag.Height = heightInValue;       // force height in value space
-            _valueTag.Text = top;
+            _valueTag.Text = timeLabel;
             _valueTag.ForeColor = Color.WhiteSmoke;
             _valueTag.Visible = true;
 
@@ -1784,7 +1784,7 @@ namespace SolvaLin
         {
             // While the context menu is open, the crosshair and tags stay visible. The mouse
             // leaves the chart when the menu opens, and the snapshot should still show them.
-            if (_chartMenuOpening) return; 
+            if (_chartMenuOpen) return; 
             if(_vLine!=null)
             _vLine.Visible = false;
             if(_valueTag!=null)
