@@ -65,7 +65,7 @@ public class ZoomChart : Chart
 
             var parent = this.Parent;
             if (parent != null && parent.IsHandleCreated)
-                ZoomChart.SendMessage(parent.Handle, WM_MOUSEWHEEL, m.WParam, m.LParam);
+                SendMessage(parent.Handle, WM_MOUSEWHEEL, m.WParam, m.LParam);
             m.Result = IntPtr.Zero;
             return;
         }

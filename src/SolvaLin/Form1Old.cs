@@ -1319,10 +1319,8 @@ namespace SolvaLin
                 else
                 {
                     var s = (_table.Rows[sr][xCol] ?? "").ToString();
-                    double v;
-                    if (!TryParseLooseDouble(s, out v))
-                        v = double.NaN;
-                    x = v;
+                    if (!TryParseLooseDouble(s, out x))
+                        x = double.NaN;
                 }
 
                 // Rows with a non-finite X are skipped. _lastPlottedRows keeps each remaining
@@ -2215,13 +2213,13 @@ namespace SolvaLin
 
                 string rel = FormatRelativeTime(created, now);
 
-                this.Text = $"{appName}" + " - " +  $"{fi.Name}" + $" — created {rel} " +
+                this.Text = $"{appName} - {fi.Name} — created {rel} " +
                             $"(created on {created:MMM d, yyyy h:mm tt} ) ";
             }
             catch
             {
                 // Fallback if something odd happens
-                this.Text = $"{appName}";
+                this.Text = appName;
             }
         }
 
@@ -2394,7 +2392,7 @@ namespace SolvaLin
             catch { /* ignore */ }
         }
 
-        private void Chart_SelectionRangeChanged(object sender, System.Windows.Forms.DataVisualization.Charting.CursorEventArgs e)
+        private void Chart_SelectionRangeChanged(object sender, CursorEventArgs e)
         {
             var area = chart.ChartAreas["area"];
 
@@ -2607,7 +2605,7 @@ namespace SolvaLin
                 // place menu immediately below-right of the cursor
                 int x = Math.Max(0, e.X - 5);
                 // Negative coordinates are clamped to 0 so the menu opens at the chart edge.
-                int y = Math.Max(0, e.Y + 0);
+                int y = Math.Max(0, e.Y);
                 _chartMenu?.Show(chart, new Point(x, y));
             }
         }
@@ -2725,7 +2723,7 @@ namespace SolvaLin
                     using (var ms = new MemoryStream(_lastSnapshotJpegHiRes))
                     using (var srcBmp = new Bitmap(ms))
                     {
-                        var encoder = System.Drawing.Imaging.ImageCodecInfo
+                        var encoder = ImageCodecInfo
                                        .GetImageEncoders()
                                        .FirstOrDefault(ci => ci.FormatID == ImageFormat.Jpeg.Guid);
 
